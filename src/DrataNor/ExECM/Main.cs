@@ -80,7 +80,7 @@ namespace DrataNor.ExECM
             // 다운로드 확장자
             _DOWNLOAD_EXTENSIONS_FINDSTRING = ConfigurationManager.AppSettings["extra.download_extensions"];
             if (_DOWNLOAD_EXTENSIONS_FINDSTRING == null)
-                _DOWNLOAD_EXTENSIONS_FINDSTRING = ",zip,p7s,p7e";
+                _DOWNLOAD_EXTENSIONS_FINDSTRING = ",zip,p7s,p7e,";
             else
                 _DOWNLOAD_EXTENSIONS_FINDSTRING = "," + _DOWNLOAD_EXTENSIONS_FINDSTRING.ToLower() + ",";
 
@@ -161,7 +161,9 @@ namespace DrataNor.ExECM
 
             int port = isSSL ? SERVER_PORT_HTTPS : SERVER_PORT_HTTP;
 
-            return startWebSocket(port, isSSL);
+            if (isSSL)
+                return socketServerSSL = startWebSocket(port, isSSL);
+            return socketServerNonSSL = startWebSocket(port, isSSL);
         }
 
 
