@@ -1,6 +1,5 @@
 using DrataNor.ExECM;
 using System;
-using System.ComponentModel;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
@@ -13,7 +12,6 @@ namespace ExECM
     public class MainForm : Form
     {
         private Main main;
-        private IContainer components;
         private Label labelNonSSL;
         private Label labelSSL;
 
@@ -39,13 +37,6 @@ namespace ExECM
         {
             main.stopServer();
             base.OnFormClosed(e);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && this.components != null)
-                this.components.Dispose();
-            base.Dispose(disposing);
         }
 
         private void InitializeComponent()

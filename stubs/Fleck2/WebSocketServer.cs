@@ -38,12 +38,7 @@ namespace Fleck2
                 server.SslConfiguration.ServerCertificate = Certificate;
                 server.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             }
-            server.AddWebSocketService<Connection>("/", () =>
-            {
-                var connection = new Connection();
-                config(connection);
-                return connection;
-            });
+            server.AddWebSocketService<Connection>("/", connection => config(connection));
             server.Start();
         }
 
