@@ -49,7 +49,7 @@ namespace ExECM
             catch (AbandonedMutexException ex)
             {
                 Logger.Debug("ERROR:" + ex);
-                hasHandle = false;
+                hasHandle = true;
             }
 
             if (!hasHandle)
@@ -60,6 +60,7 @@ namespace ExECM
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm(cert));
+            GC.KeepAlive(mutex);
         }
     }
 }

@@ -14,7 +14,13 @@ namespace Fleck2.Interfaces
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         void Send(string message);
+    }
+
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
     }
 }
 
@@ -47,7 +53,7 @@ namespace Fleck2
             server.Stop();
         }
 
-        private class Connection : WebSocketBehavior, IWebSocketConnection
+        private class Connection : WebSocketBehavior, IWebSocketConnection, IWebSocketConnectionInfo
         {
             private Action onOpen = () => { };
             private Action onClose = () => { };
@@ -56,6 +62,9 @@ namespace Fleck2
             Action IWebSocketConnection.OnOpen { get { return onOpen; } set { onOpen = value; } }
             Action IWebSocketConnection.OnClose { get { return onClose; } set { onClose = value; } }
             Action<string> IWebSocketConnection.OnMessage { get { return onMessage; } set { onMessage = value; } }
+
+            IWebSocketConnectionInfo IWebSocketConnection.ConnectionInfo { get { return this; } }
+            string IWebSocketConnectionInfo.Origin { get { return Context.Origin; } }
 
             void IWebSocketConnection.Send(string message)
             {

@@ -61,9 +61,10 @@ namespace ExECM.Tests
         private readonly WebSocket socket;
         private readonly BlockingCollection<string> answers = new BlockingCollection<string>();
 
-        public Client(string url = "ws://127.0.0.1:18191", bool connect = true)
+        public Client(string url = "ws://127.0.0.1:18191", bool connect = true, string origin = null)
         {
             socket = new WebSocket(url);
+            socket.Origin = origin;
             if (socket.IsSecure)
             {
                 socket.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
@@ -127,7 +128,7 @@ namespace ExECM.Tests
             new Random(1).NextBytes(bytes);
             File.WriteAllBytes(Path.Combine(app.ServerFolder, "test-download.zip"), bytes);
             string path = Path.Combine(app.DocumentRoot, "test-download.zip");
-            using (var client = new Client())
+            using (var client = new Client(origin: "http://127.0.0.1:18391"))
                 Assert.Equal("MODE=FUNC_ACK$SEQ=2$RESULT=" + path, client.Ask("MODE=FUNC$SEQ=2$NAME=download$PRMS=test-download.zip"));
             Assert.Equal(bytes, File.ReadAllBytes(path));
             File.Delete(path);
@@ -137,12 +138,16 @@ namespace ExECM.Tests
         public void DownloadErrorsAnswerErrorAndWriteNothing()
         {
             File.WriteAllText(Path.Combine(app.ServerFolder, "test-restricted.exe"), "x");
+            File.WriteAllText(Path.Combine(app.ServerFolder, "test-origin.zip"), "x");
             using (var client = new Client(connect: false))
             {
                 Assert.Equal("MODE=ERROR$SEQ=1$RESULT=99\tno base URL for test-restricted.zip", client.Ask("MODE=FUNC$SEQ=1$NAME=download$PRMS=test-restricted.zip"));
                 Assert.Equal("MODE=ERROR$SEQ=2$RESULT=99\trestricted extension: test-restricted.exe", client.Ask("MODE=FUNC$SEQ=2$NAME=download$PRMS=" + App.Url + "test-restricted.exe"));
                 Assert.StartsWith("MODE=ERROR$SEQ=3$RESULT=99\t", client.Ask("MODE=FUNC$SEQ=3$NAME=download$PRMS=" + App.Url + "test-missing.zip"));
             }
+            using (var client = new Client(connect: false, origin: "http://localhost:18391"))
+                Assert.Equal("MODE=ERROR$SEQ=1$RESULT=99\torigin not allowed: http://localhost:18391", client.Ask("MODE=FUNC$SEQ=1$NAME=download$PRMS=" + App.Url + "test-origin.zip"));
+            Assert.False(File.Exists(Path.Combine(app.DocumentRoot, "test-origin.zip")));
             Assert.False(File.Exists(Path.Combine(app.DocumentRoot, "test-restricted.exe")));
             Assert.False(File.Exists(Path.Combine(app.DocumentRoot, "test-missing.zip")));
         }

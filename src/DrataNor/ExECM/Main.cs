@@ -37,6 +37,11 @@ namespace DrataNor.ExECM
         /// </summary>
         private static String _DOWNLOAD_EXTENSIONS_FINDSTRING = null;
 
+        /// <summary>
+        /// 허용된 웹 페이지 Origin
+        /// </summary>
+        private static String _ALLOWED_ORIGINS_FINDSTRING = null;
+
 
 
 
@@ -83,6 +88,9 @@ namespace DrataNor.ExECM
                 _DOWNLOAD_EXTENSIONS_FINDSTRING = ",zip,p7s,p7e,";
             else
                 _DOWNLOAD_EXTENSIONS_FINDSTRING = "," + _DOWNLOAD_EXTENSIONS_FINDSTRING.ToLower() + ",";
+
+            // 허용된 Origin
+            _ALLOWED_ORIGINS_FINDSTRING = "," + (ConfigurationManager.AppSettings["extra.allowed_origins"] ?? "").ToLower() + ",";
 
             // assembly version
             ASSEMBLY_VERSION = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
@@ -143,6 +151,18 @@ namespace DrataNor.ExECM
             return (_DOWNLOAD_EXTENSIONS_FINDSTRING.IndexOf("," + ext.ToLower() + ",") >= 0);
         }
 
+        /// <summary>
+        /// 허용된 Origin 인지 체크 - Origin 이 없으면 웹 페이지가 아님
+        /// </summary>
+        /// <param name="origin"></param>
+        /// <returns></returns>
+        public static Boolean IsAllowedOrigin(String origin)
+        {
+            if (origin == null || origin.Length < 1)
+                return true;
+
+            return (_ALLOWED_ORIGINS_FINDSTRING.IndexOf("," + origin.ToLower() + ",") >= 0);
+        }
 
         /// <summary>
         /// Socket Server 처리
@@ -184,15 +204,18 @@ namespace DrataNor.ExECM
 
         private EcmFunctions getEcmFunctions(IWebSocketConnection socket)
         {
-            if (!socketExtraInfos.ContainsKey(socket))
+            lock (socketExtraInfos)
             {
-                socketExtraInfos[socket] = new Dictionary<String, Object>();
+                if (!socketExtraInfos.ContainsKey(socket))
+                {
+                    socketExtraInfos[socket] = new Dictionary<String, Object>();
+                }
+                if (!socketExtraInfos[socket].ContainsKey("ecmFunctions"))
+                {
+                    socketExtraInfos[socket]["ecmFunctions"] = new EcmFunctions(socket, this.form);
+                }
+                return (EcmFunctions)socketExtraInfos[socket]["ecmFunctions"];
             }
-            if (!socketExtraInfos[socket].ContainsKey("ecmFunctions"))
-            {
-                socketExtraInfos[socket]["ecmFunctions"] = new EcmFunctions(socket, this.form);
-            }
-            return (EcmFunctions)socketExtraInfos[socket]["ecmFunctions"];
         }
 
 
@@ -219,6 +242,7 @@ namespace DrataNor.ExECM
                     socket.OnClose = () =>
                     {
                         Logger.Debug("Socket Closed");
+                        lock (socketExtraInfos) socketExtraInfos.Remove(socket);
                     };
                     socket.OnMessage = strRecv =>
                     {
@@ -227,7 +251,11 @@ namespace DrataNor.ExECM
                         String strSend = null;
 
                         Packet recvPacket = Packet.createRecvPacket(strRecv);
-                        if (recvPacket.Mode == "CONNECT")
+                        if (!IsAllowedOrigin(socket.ConnectionInfo.Origin))
+                        {
+                            strSend = Packet.createSendPacketError(recvPacket.Seq, Packet.ERROR_UNKNOWN, "origin not allowed: " + socket.ConnectionInfo.Origin).makePacket();
+                        }
+                        else if (recvPacket.Mode == "CONNECT")
                         {
                             //JSESSIONID 체크
                             String jsessinoid = recvPacket.Name;
@@ -252,7 +280,7 @@ namespace DrataNor.ExECM
                                 Logger.Debug("functionName=" + recvPacket.Name);
                                 Logger.Debug("prms=" + recvPacket.Data);
                                 Dictionary<String, Object> obj = new Dictionary<String, Object>();
-                                Object result = ecmFunc.call(recvPacket.Name, recvPacket.Data, obj);
+                                Object result = ecmFunc.call(recvPacket.Name, recvPacket.Data, obj) ?? "";
                                 Logger.Debug("result=" + (result !=null ? result.ToString() : null));
                                 Logger.Debug("result=" + result.GetType().IsAssignableFrom(typeof(List<String>)));
                                 Logger.Debug("result=" + typeof(List<String>).IsAssignableFrom(result.GetType()));

@@ -67,9 +67,10 @@ namespace DrataNor.ExECM.ecm
                 using (WebResponse response = WebRequest.Create(uri).GetResponse())
                 using (Stream input = response.GetResponseStream())
                 {
+                    Stream output = File.Create(path);
                     try
                     {
-                        using (Stream output = File.Create(path))
+                        using (output)
                             copy(input, output, response.ContentLength, dlg);
                     }
                     catch (Exception)
