@@ -55,8 +55,8 @@ namespace ExECM
             this.AutoScaleDimensions = new SizeF(7f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(324, 67);
-            this.Controls.Add((Control)this.labelNonSSL);
-            this.Controls.Add((Control)this.labelSSL);
+            this.Controls.Add(this.labelNonSSL);
+            this.Controls.Add(this.labelSSL);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
             this.Name = "MainForm";

@@ -48,7 +48,7 @@ namespace DrataNor.ExECM.ecm.dlg
             if (this.lasttick + 1000000L < ticks || maximum == position || position == 0)
             {
                 // For example, 1 of 3 gives "33.33"; a maximum of 0 divides to NaN.
-                this.Text = this.text + "( " + string.Format("{0:#,##0.00}", (object)(position * 100.0 / maximum)) + "% )";
+                this.Text = this.text + "( " + string.Format("{0:#,##0.00}", position * 100.0 / maximum) + "% )";
                 this.lasttick = ticks;
             }
             // Repaints now rather than waiting for the message loop.
@@ -77,7 +77,7 @@ namespace DrataNor.ExECM.ecm.dlg
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(285, 45);
             this.ControlBox = false;
-            this.Controls.Add((Control)this.progressBar1);
+            this.Controls.Add(this.progressBar1);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
