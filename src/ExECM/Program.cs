@@ -20,13 +20,13 @@ namespace ExECM
             // 1.0.6.4 - 실행 시 기존 프로세스 종료
             try
             {
-                Process tsCurr = Process.GetCurrentProcess();
+                Process currentProcess = Process.GetCurrentProcess();
                 Logger.Debug("start kill process");
                 Process[] processes = Process.GetProcessesByName("ExECM");
                 Console.Write("process size=" + processes.Length);
                 for (int i = 0; i < processes.Length; i++)
                 {
-                    if (tsCurr.Id != processes[i].Id)
+                    if (currentProcess.Id != processes[i].Id)
                     {
                         processes[i].Kill();
                     }

@@ -257,17 +257,17 @@ namespace DrataNor.ExECM
                         }
                         else if (recvPacket.Mode == "CONNECT")
                         {
-                            //JSESSIONID 체크
-                            String jsessinoid = recvPacket.Name;
+                            // base URL 설정
+                            String baseUrl = recvPacket.Name;
                             EcmFunctions ecmFunc = getEcmFunctions(socket);
-                            if (jsessinoid != null && jsessinoid != "")
+                            if (baseUrl != null && baseUrl != "")
                             {
-                                ecmFunc.setBaseUrl(jsessinoid);
+                                ecmFunc.setBaseUrl(baseUrl);
                             }
                             String documentRoot = ecmFunc.getDocumentRoot();
 
                             String data = "version\t" + ASSEMBLY_VERSION
-                                + "\tbaseUrl\t" + jsessinoid
+                                + "\tbaseUrl\t" + baseUrl
                                 + "\tdocumentRoot\t" + documentRoot;
                             strSend = Packet.createSendPacket("CONNECT_ACK", recvPacket.Seq, data).makePacket();
 
