@@ -115,7 +115,7 @@ namespace DrataNor.ExECM
                     String value = Values[i];
                     if (key.Equals("MODE"))
                     {
-                        this.mMode = Values[i];
+                        this.mMode = value;
                     }
                     else if (key.Equals("SEQ"))
                     {
